@@ -28,6 +28,7 @@ namespace Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("IRESERVE_DELAY_MS", null);
             if (!manager.HasExited)
             {
                 manager.Kill();
@@ -72,6 +73,17 @@ namespace Tests
             Assert.Null(Book("TBSテレビ", "2026/12/20 23:30:00", 90));
             Assert.Equal("重複予約例外", Book("NHK総合", "2026/12/20 23:59:00", 30).Message);
             Assert.Single(Booked());
+        }
+
+        [Fact]
+        public void DialogsThatShowLateAreStillAnswered()
+        {
+            Environment.SetEnvironmentVariable("IRESERVE_DELAY_MS", "500");
+            Assert.Null(Book("TBSテレビ", "2026/12/20 23:30:00", 90));
+            Assert.Single(Booked());
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.Equal("重複予約例外", Book("NHK総合", "2026/12/20 23:59:00", 30).Message);
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20), "説明メッセージが閉じられていない : " + watch.Elapsed);
         }
 
         [Fact]

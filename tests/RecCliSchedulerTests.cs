@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using RecCliPlugIn;
 using Xunit;
 
@@ -68,6 +71,35 @@ namespace Tests
         public void Stations()
         {
             Assert.Equal(new[] { "NHK総合", "TBSテレビ" }, scheduler.GetStations());
+        }
+
+        [Fact]
+        public void ReplyInTwoPartsIsReadWhole()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string portFile = File.ReadAllText("RecCliPortNo.txt");
+            File.WriteAllText("RecCliPortNo.txt", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+            RecCliScheduler split = new RecCliScheduler();
+            File.WriteAllText("RecCliPortNo.txt", portFile);
+            Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    while (stream.ReadByte() != '\n')
+                    {
+                    }
+                    foreach (string part in new[] { "OK:NHK総合", "\tTBSテレビ" })
+                    {
+                        byte[] bytes = Encoding.UTF8.GetBytes(part);
+                        stream.Write(bytes, 0, bytes.Length);
+                        Thread.Sleep(200);
+                    }
+                }
+            });
+            Assert.Equal(new[] { "NHK総合", "TBSテレビ" }, split.GetStations());
+            listener.Stop();
         }
 
         [Fact]

@@ -174,19 +174,19 @@ namespace RecCliPlugIn
         private string getServerResponse(NetworkStream stream)
         {
             ArrayList list = new ArrayList();
+            int item;
             do
             {
-                // Collects bytes until DataAvailable goes false. Only what has already arrived is
-                // read, so a reply split across TCP segments can be cut short. ReadByte blocks for
-                // the first byte, and -1 (connection closed) is skipped rather than ending the
-                // loop early.
-                int item = stream.ReadByte();
+                // Collects bytes until the server closes the connection after its reply, so a
+                // reply split across TCP segments is read whole. ReadByte blocks for each byte
+                // and returns -1 at the close, which ends the loop and is not added.
+                item = stream.ReadByte();
                 if (item != -1)
                 {
                     list.Add((byte) item);
                 }
             }
-            while (stream.DataAvailable);
+            while (item != -1);
             this.debugLogging("get byte data");
             byte[] bytes = new byte[list.Count];
             for (int i = 0; i < list.Count; i++)
@@ -227,17 +227,17 @@ namespace RecCliPlugIn
         /// <summary>
         /// Opens a new connection per command and never throws. Network failures come back as a
         /// string starting with "Exception : ", so callers detect failure only by checking the
-        /// reply text. If an exception occurs after connecting, the client is not closed on that
-        /// path.
+        /// reply text. If an exception occurs after connecting, the client is closed in the catch.
         /// </summary>
         private string sendCommandToRecCli(string commandName, string[] sendData)
         {
             string str = "";
+            TcpClient client = null;
             try
             {
                 this.debugLogging("sentCommandToServer called");
                 string ipString = "localhost";
-                TcpClient client = new TcpClient(ipString, this.portNo);
+                client = new TcpClient(ipString, this.portNo);
                 this.debugLogging("connected");
                 string messageSendToRecCli = this.getMessageSendToRecCli(commandName, sendData);
                 this.debugLogging("message", messageSendToRecCli);
@@ -252,6 +252,10 @@ namespace RecCliPlugIn
             }
             catch (Exception exception)
             {
+                if (client != null)
+                {
+                    client.Close();
+                }
                 this.debugLogging(exception.Message);
                 str = "Exception : " + exception.Message;
             }

@@ -4,16 +4,19 @@
  * manager's process owns:
  * - a station that is not a preset: "予約ﾁｬﾝﾈﾙ選択", and nothing is booked;
  * - else "新規予約" with the edit control 1298 holding the title and one space. On OK, a time
- *   that overlaps a booking of that date shows "重複している予約の選択" and books nothing;
+ *   that overlaps a booking of that date shows "重複している予約の選択", then the manager's
+ *   explanation "mAgicマネージャ", and waits for "新規予約" to be closed, booking nothing;
  *   otherwise the line "station date start end title id" (tab separated) is appended to
  *   $MAGICTV_DIR/reservations.txt.
- * A dialog left without a command for 30 seconds is given up, as a user closing it.
+ * A dialog left without a command for 30 seconds is given up, as a user closing it. Each dialog
+ * shows $IRESERVE_DELAY_MS milliseconds (default 0) late, as the manager's may take a moment.
  */
 #include "user32.h"
 
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 #define IDOK 1
 #define WAIT_SECONDS 30
@@ -81,9 +84,17 @@ static int overlaps(const char *date, int from, int to)
     return found;
 }
 
+static long show(unsigned pid, const char *text)
+{
+    const char *delay = getenv("IRESERVE_DELAY_MS");
+
+    usleep(delay ? atoi(delay) * 1000 : 0);
+    return StubCreateWindow(pid, 0, 0, "#32770", text);
+}
+
 static long ask(unsigned pid, const char *text)
 {
-    long hwnd = StubCreateWindow(pid, 0, 0, "#32770", text);
+    long hwnd = show(pid, text);
     long command = StubWaitCommand(hwnd, WAIT_SECONDS);
 
     StubDestroyWindow(hwnd);
@@ -134,13 +145,15 @@ int main(int argc, char **argv)
         return 0;
     }
     snprintf(text, sizeof text, "%s ", title);
-    dialog = StubCreateWindow(pid, 0, 0, "#32770", "新規予約");
+    dialog = show(pid, "新規予約");
     edit = StubCreateWindow(pid, dialog, 1298, "Edit", text);
     if (StubWaitCommand(dialog, WAIT_SECONDS) == IDOK) {
         snprintf(date, sizeof date, "%s/%s/%s", year, month, day);
         span(start, end, &from, &to);
         if (overlaps(date, from, to)) {
             ask(pid, "重複している予約の選択");
+            ask(pid, "mAgicマネージャ");
+            StubWaitCommand(dialog, WAIT_SECONDS);
         } else {
             StubWindowText(edit, text, sizeof text);
             data_path(path, sizeof path, "reservations.txt");
