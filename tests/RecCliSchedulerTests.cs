@@ -52,6 +52,18 @@ namespace Tests
         private readonly RecCliScheduler scheduler = new RecCliScheduler();
         private readonly DateTime start = new DateTime(2026, 12, 20, 23, 30, 0);
 
+        /// <summary>
+        /// A scheduler created while RecCliPortNo.txt names another port; the file is restored.
+        /// </summary>
+        private static RecCliScheduler SchedulerAt(int port)
+        {
+            string portFile = File.ReadAllText("RecCliPortNo.txt");
+            File.WriteAllText("RecCliPortNo.txt", port.ToString());
+            RecCliScheduler other = new RecCliScheduler();
+            File.WriteAllText("RecCliPortNo.txt", portFile);
+            return other;
+        }
+
         [Fact]
         public void MakeThenExists()
         {
@@ -78,16 +90,13 @@ namespace Tests
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            string portFile = File.ReadAllText("RecCliPortNo.txt");
-            File.WriteAllText("RecCliPortNo.txt", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
-            RecCliScheduler split = new RecCliScheduler();
-            File.WriteAllText("RecCliPortNo.txt", portFile);
+            RecCliScheduler split = SchedulerAt(((IPEndPoint)listener.LocalEndpoint).Port);
             Task.Run(() =>
             {
                 using (TcpClient client = listener.AcceptTcpClient())
                 {
                     NetworkStream stream = client.GetStream();
-                    while (stream.ReadByte() != '\n')
+                    for (int b = 0; b != '\n' && b != -1; b = stream.ReadByte())
                     {
                     }
                     foreach (string part in new[] { "OK:NHK総合", "\tTBSテレビ" })
@@ -134,10 +143,7 @@ namespace Tests
         [Fact]
         public void EveryJobThrowsItsMessageWithoutServer()
         {
-            string portFile = File.ReadAllText("RecCliPortNo.txt");
-            File.WriteAllText("RecCliPortNo.txt", RecCliServerFixture.FreePort().ToString());
-            RecCliScheduler orphan = new RecCliScheduler();
-            File.WriteAllText("RecCliPortNo.txt", portFile);
+            RecCliScheduler orphan = SchedulerAt(RecCliServerFixture.FreePort());
             Assert.StartsWith("RecCliへの登録されている全テレビ局名問い合わせに失敗しました\nException : ", Record.Exception(() => orphan.GetStations()).Message);
             Assert.StartsWith("番組「title」の予約確認に失敗しました。\nException : ", Record.Exception(() => orphan.ExistReservation("title", "ID001")).Message);
             Assert.StartsWith("番組「title」の予約に失敗しました\nException : ", Record.Exception(() => orphan.MakeReservation("title", "ID001", "NHK総合", start, 30, "", 0, null)).Message);
