@@ -43,36 +43,36 @@ namespace RecCliPlugIn
 
         public override bool ExistReservation(string title, string uniqueID)
         {
-            string str = "";
+            string result = "";
             try
             {
-                string[] strArray = new string[] { title, uniqueID };
-                str = this.sendCommandToRecCli("ExistReservation", strArray);
+                string[] data = new string[] { title, uniqueID };
+                result = this.sendCommandToRecCli("ExistReservation", data);
             }
             catch (Exception exception)
             {
-                str = exception.Message;
+                result = exception.Message;
             }
-            string resultOrThrowException = this.getResultOrThrowException(str, "番組「" + title + "」の予約確認に失敗しました。");
+            string payload = this.getResultOrThrowException(result, "番組「" + title + "」の予約確認に失敗しました。");
             // Only the exact payload "true" counts as existing. Any other successful payload
             // yields false.
-            return (resultOrThrowException == "true");
+            return (payload == "true");
         }
 
         private bool ExistReservation(DateTime dateTime, int startMergin, int endMergin)
         {
-            string str = "";
+            string result = "";
             try
             {
-                string[] strArray = new string[] { dateTime.ToString("yyyy/MM/dd HH:mm:ss"), startMergin.ToString(), endMergin.ToString() };
-                str = this.sendCommandToRecCli("ExistReservationOnTime", strArray);
+                string[] data = new string[] { dateTime.ToString("yyyy/MM/dd HH:mm:ss"), startMergin.ToString(), endMergin.ToString() };
+                result = this.sendCommandToRecCli("ExistReservationOnTime", data);
             }
             catch (Exception exception)
             {
-                str = exception.Message;
+                result = exception.Message;
             }
-            string resultOrThrowException = this.getResultOrThrowException(str, "指定時刻に予約が入っているかのチェックに失敗しました");
-            return (resultOrThrowException == "true");
+            string payload = this.getResultOrThrowException(result, "指定時刻に予約が入っているかのチェックに失敗しました");
+            return (payload == "true");
         }
 
         /// <summary>
@@ -81,33 +81,33 @@ namespace RecCliPlugIn
         /// </summary>
         private string getMessageSendToRecCli(string commandName, string[] data)
         {
-            string str = "";
-            str = str + commandName;
+            string message = "";
+            message = message + commandName;
             for (int i = 0; i < data.Length; i++)
             {
-                str = str + "\t";
-                str = str + data[i];
+                message = message + "\t";
+                message = message + data[i];
             }
-            return (str + "\n");
+            return (message + "\n");
         }
 
         public override void CancelReservation(string title, string uniqueID)
         {
-            string str = "";
+            string result = "";
             try
             {
-                string[] strArray = new string[] { title, uniqueID };
-                str = this.sendCommandToRecCli("CancelReservation", strArray);
+                string[] data = new string[] { title, uniqueID };
+                result = this.sendCommandToRecCli("CancelReservation", data);
             }
             catch (Exception exception)
             {
-                str = exception.Message;
+                result = exception.Message;
             }
             // Commands without a payload expect exactly "OK". Anything else, including "OK:" with
             // data, is treated as failure.
-            if (str != "OK")
+            if (result != "OK")
             {
-                throw new Exception("番組「" + title + "」の予約キャンセルに失敗しました\n" + str);
+                throw new Exception("番組「" + title + "」の予約キャンセルに失敗しました\n" + result);
             }
         }
 
@@ -123,23 +123,22 @@ namespace RecCliPlugIn
         public override List<string> GetStations()
         {
             List<string> list = new List<string>();
-            string str = "";
+            string result = "";
             try
             {
-                string[] strArray = new string[0];
-                str = this.sendCommandToRecCli("GetStations", strArray);
+                string[] data = new string[0];
+                result = this.sendCommandToRecCli("GetStations", data);
             }
             catch (Exception exception)
             {
-                str = exception.Message;
+                result = exception.Message;
             }
-            string resultOrThrowException = this.getResultOrThrowException(str, "RecCliへの登録されている全テレビ局名問い合わせに失敗しました");
+            string payload = this.getResultOrThrowException(result, "RecCliへの登録されている全テレビ局名問い合わせに失敗しました");
             // An empty payload yields a list with one empty string, not an empty list.
-            char[] separator = new char[] { '\t' };
-            string[] strArray2 = resultOrThrowException.Split(separator);
-            for (int i = 0; i < strArray2.Length; i++)
+            string[] stations = payload.Split('\t');
+            for (int i = 0; i < stations.Length; i++)
             {
-                list.Add(strArray2[i]);
+                list.Add(stations[i]);
             }
             return list;
         }
@@ -163,12 +162,12 @@ namespace RecCliPlugIn
         /// </summary>
         private string getResultOrThrowException(string result, string errorMessage)
         {
-            string str = "OK:";
-            if (!result.StartsWith(str))
+            string prefix = "OK:";
+            if (!result.StartsWith(prefix))
             {
                 throw new Exception(errorMessage + "\n" + result);
             }
-            return result.Substring(str.Length, result.Length - str.Length);
+            return result.Substring(prefix.Length, result.Length - prefix.Length);
         }
 
         private string getServerResponse(NetworkStream stream)
@@ -204,23 +203,23 @@ namespace RecCliPlugIn
             {
                 throw new Exception("パラメータエラー");
             }
-            string str = "";
+            string result = "";
             try
             {
                 // startDateTime uses the current culture's default format, unlike the fixed
                 // "yyyy/MM/dd HH:mm:ss" format in the time-based existence check. The receiver
                 // must therefore parse the local format.
-                string[] strArray = new string[] { title, tvStation, startDateTime.ToString(), minute.ToString(), uniqueID.ToString() };
-                str = this.sendCommandToRecCli("MakeReservation", strArray);
+                string[] data = new string[] { title, tvStation, startDateTime.ToString(), minute.ToString(), uniqueID.ToString() };
+                result = this.sendCommandToRecCli("MakeReservation", data);
             }
             catch (Exception exception)
             {
-                str = exception.Message;
+                result = exception.Message;
             }
             // Same exact "OK" check as CancelReservation.
-            if (str != "OK")
+            if (result != "OK")
             {
-                throw new Exception("番組「" + title + "」の予約に失敗しました\n" + str);
+                throw new Exception("番組「" + title + "」の予約に失敗しました\n" + result);
             }
         }
 
@@ -231,23 +230,22 @@ namespace RecCliPlugIn
         /// </summary>
         private string sendCommandToRecCli(string commandName, string[] sendData)
         {
-            string str = "";
+            string result = "";
             TcpClient client = null;
             try
             {
                 this.debugLogging("sentCommandToServer called");
-                string ipString = "localhost";
-                client = new TcpClient(ipString, this.portNo);
+                client = new TcpClient("localhost", this.portNo);
                 this.debugLogging("connected");
-                string messageSendToRecCli = this.getMessageSendToRecCli(commandName, sendData);
-                this.debugLogging("message", messageSendToRecCli);
-                byte[] bytes = Encoding.UTF8.GetBytes(messageSendToRecCli);
+                string message = this.getMessageSendToRecCli(commandName, sendData);
+                this.debugLogging("message", message);
+                byte[] bytes = Encoding.UTF8.GetBytes(message);
                 NetworkStream stream = client.GetStream();
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Flush();
-                this.debugLogging("finish", messageSendToRecCli);
-                str = this.getServerResponse(stream);
-                this.debugLogging("result", str);
+                this.debugLogging("finish", message);
+                result = this.getServerResponse(stream);
+                this.debugLogging("result", result);
                 client.Close();
             }
             catch (Exception exception)
@@ -257,9 +255,9 @@ namespace RecCliPlugIn
                     client.Close();
                 }
                 this.debugLogging(exception.Message);
-                str = "Exception : " + exception.Message;
+                result = "Exception : " + exception.Message;
             }
-            return str;
+            return result;
         }
 
         public override System.Type ProfilePageType
